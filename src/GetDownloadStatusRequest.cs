@@ -1,0 +1,13 @@
+namespace DeviceCommunicationLibrary
+{
+    // 获取下载状态请求帧
+    public class GetDownloadStatusRequest : BaseFrame
+    {
+        public GetDownloadStatusRequest()
+        {
+            // The reply is expected as 0xC5, which is 0x85 with 0x40 set.
+            CMD = 0x85;
+            Content = new byte[0];
+        }
+    }
+}

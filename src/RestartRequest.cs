@@ -1,0 +1,13 @@
+namespace DeviceCommunicationLibrary
+{
+    // 重启设备请求帧
+    public class RestartRequest : BaseFrame
+    {
+        public RestartRequest()
+        {
+            // The reply is expected as 0xB0, which is 0x70 with 0x40 set.
+            CMD = 0x70;
+            Content = new byte[0]; // 无内容
+        }
+    }
+}
