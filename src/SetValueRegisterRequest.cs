@@ -14,8 +14,8 @@ namespace DeviceCommunicationLibrary
         public List<ValueRegister> Registers { get; set; } = new List<ValueRegister>();
 
         /// <summary>
-        /// RegisterCount is not set from Registers; callers must keep it equal to Registers.Count
-        /// or the device reads the wrong number of entries.
+        /// RegisterCount is taken from Registers.Count when the frame is built, so the device reads
+        /// as many entries as are sent.
         /// </summary>
         public SetValueRegisterRequest()
         {
@@ -37,6 +37,7 @@ namespace DeviceCommunicationLibrary
             var contentBytes = new List<byte>();
 
             // 控制字节
+            RegisterCount = (byte)Registers.Count;
             contentBytes.Add(BuildControlByte());
 
             // 寄存器数据

@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
 namespace DeviceCommunicationLibrary.Tests
 {
-    // 每个设备任务一个测试，经 DeviceCommunicator 对设备替身（JOBS 1-10, 13）
+    // 每个设备任务一个测试，经 DeviceCommunicator 对设备替身（JOBS 1-13）
     public sealed class DeviceJobTests : IDisposable
     {
         private const int Timeout = 2000;
@@ -107,6 +108,28 @@ namespace DeviceCommunicationLibrary.Tests
         {
             Assert.True(await Communicator.ExitRunningAsync());
             Assert.Equal(ProtocolConstants.STATUS_DOWNLOAD_READY, (await Communicator.GetDownloadStatusAsync(Timeout)).Status);
+        }
+
+        [Fact]
+        public async Task SetValueRegisters()
+        {
+            Assert.Equal(1, (await Communicator.SetValueRegisterAsync(7, 0x12345678, true, Timeout)).Status);
+
+            var registers = new List<ValueRegister>
+            {
+                new ValueRegister { RegisterId = 1, Value = 10 },
+                new ValueRegister { RegisterId = 2, Value = 20 },
+                new ValueRegister { RegisterId = 3, Value = 30 }
+            };
+            Assert.Equal(1, (await Communicator.SetValueRegistersAsync(registers, true, Timeout)).Status);
+
+            Assert.Null(await Communicator.SetValueRegisterAsync(7, 1, false, 300));
+        }
+
+        [Fact]
+        public async Task SetStringRegister()
+        {
+            Assert.Equal(1, (await Communicator.SetStringRegisterAsync(8, "你好", true, Timeout)).Status);
         }
 
         [Fact]

@@ -56,6 +56,15 @@ namespace DeviceCommunicationLibrary.Tests
             Assert.Equal(Frame("00 0D 00 90 D1 01 02 00 06 E4 BD A0 E5 A5 BD"), request.ToBytes());
         }
 
+        [Fact]
+        public void SetValueCountsRegisters()
+        {
+            var request = new SetValueRegisterRequest { NeedReply = true };
+            request.Registers.Add(new ValueRegister { RegisterId = 0x0102, Value = 0x0A0B0C0D });
+            request.Registers.Add(new ValueRegister { RegisterId = 0x0304, Value = 5 });
+            Assert.Equal(Frame("00 0F 00 90 82 01 02 0A 0B 0C 0D 03 04 00 00 00 05"), request.ToBytes());
+        }
+
         [Theory]
         [InlineData("41 48 00 02 00 C0 00 00 4D")]          // 不足10字节
         [InlineData("41 58 00 02 00 C0 00 00 4D 49")]       // 帧头错误
