@@ -44,7 +44,7 @@ namespace DeviceCommunicationLibrary
             public List<byte> Received = new List<byte>();
         }
 
-        // 借用 BaseFrame 的解析与组帧
+        // 借用 BaseFrame 的解析、组帧与大端序转换
         private class Frame : BaseFrame
         {
             public Frame()
@@ -56,7 +56,29 @@ namespace DeviceCommunicationLibrary
                 CMD = cmd;
                 Content = content;
             }
+
+            public byte[] BigEndian(uint value)
+            {
+                return GetBigEndianBytes(value);
+            }
+
+            public byte[] BigEndian(ushort value)
+            {
+                return GetBigEndianBytes(value);
+            }
+
+            public ushort ReadUInt16(byte[] data, int index)
+            {
+                return FromBigEndian(data, index);
+            }
+
+            public uint ReadUInt32(byte[] data, int index)
+            {
+                return FromBigEndianUInt32(data, index);
+            }
         }
+
+        private static readonly Frame Codec = new Frame();
 
         public DeviceStandIn(string portName, params string[] gifNames)
         {
@@ -137,43 +159,43 @@ namespace DeviceCommunicationLibrary
             switch (cmd)
             {
                 case ProtocolConstants.CMD_HANDSHAKE_REQ:
-                    Reply(cmd, $"握手, MaxPackageSize={MaxPackageSize}", BigEndian(MaxPackageSize));
+                    Reply(cmd, $"握手, MaxPackageSize={MaxPackageSize}", Codec.BigEndian(MaxPackageSize));
                     break;
 
                 case ProtocolConstants.CMD_GET_HW_INFO_REQ:
                     Reply(cmd, $"硬件信息 {IcId} {ProductId}", Ascii(IcId, 8)
-                        .Concat(BigEndian(MaxAcfSize)).Concat(BigEndian(DisplayHeight)).Concat(BigEndian(DisplayWidth))
+                        .Concat(Codec.BigEndian(MaxAcfSize)).Concat(Codec.BigEndian(DisplayHeight)).Concat(Codec.BigEndian(DisplayWidth))
                         .Concat(Ascii(ProductId, 32)).ToArray());
                     break;
 
                 case ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_REQ:
                     Reply(cmd, $"下载状态 0x{_status:X2}, 已收 {_download?.Received.Count ?? 0}", new[] { _status }
                         .Concat(_download?.FileId ?? new byte[16])
-                        .Concat(BigEndian((uint)(_download?.Received.Count ?? 0))).ToArray());
+                        .Concat(Codec.BigEndian((uint)(_download?.Received.Count ?? 0))).ToArray());
                     break;
 
                 case ProtocolConstants.CMD_REQUEST_DOWNLOAD_REQ:
                     _download = new Download
                     {
-                        Address = ReadBigEndian(content, 0),
-                        Size = ReadBigEndian(content, 4),
+                        Address = Codec.ReadUInt32(content, 0),
+                        Size = Codec.ReadUInt32(content, 4),
                         FileId = content.Skip(8).Take(16).ToArray()
                     };
                     _status = ProtocolConstants.STATUS_DOWNLOADING;
                     Reply(cmd, $"开始下载 0x{_download.Address:X8}, {_download.Size} 字节",
-                        BigEndian(MaxPackageSize).Concat(BigEndian(0u)).ToArray());
+                        Codec.BigEndian(MaxPackageSize).Concat(Codec.BigEndian(0u)).ToArray());
                     break;
 
                 case ProtocolConstants.CMD_DOWNLOAD_DATA_REQ:
                     {
-                        uint offset = ReadBigEndian(content, 0);
+                        uint offset = Codec.ReadUInt32(content, 0);
                         int length = content.Length - 4;
                         bool accepted = _download != null && offset == _download.Received.Count
                             && length <= MaxPackageSize && offset + length <= _download.Size;
                         if (accepted)
                             _download.Received.AddRange(content.Skip(4));
                         Reply(cmd, $"数据 offset={offset}, {length} 字节, {(accepted ? "接收" : "拒绝")}",
-                            BigEndian(accepted ? 0u : 1u));
+                            Codec.BigEndian(accepted ? 0u : 1u));
                         break;
                     }
 
@@ -186,11 +208,11 @@ namespace DeviceCommunicationLibrary
                         _status = ProtocolConstants.STATUS_DOWNLOAD_READY;
                         _download = null;
                         string md5 = Convert.ToHexString(MD5.HashData(image)).ToLowerInvariant();
-                        Reply(cmd, $"下载完成 0x{address:X8}, {image.Length} 字节, MD5 {md5}", BigEndian(0u));
+                        Reply(cmd, $"下载完成 0x{address:X8}, {image.Length} 字节, MD5 {md5}", Codec.BigEndian(0u));
                     }
                     else
                     {
-                        Reply(cmd, "下载未完成", BigEndian(1u));
+                        Reply(cmd, "下载未完成", Codec.BigEndian(1u));
                     }
                     break;
 
@@ -246,15 +268,15 @@ namespace DeviceCommunicationLibrary
             int offset = 1;
             for (int i = 0; i < count && offset + 2 <= content.Length; i++)
             {
-                ushort id = (ushort)((content[offset] << 8) | content[offset + 1]);
+                ushort id = Codec.ReadUInt16(content, offset);
                 if (function == ProtocolConstants.FUNC_SET_VALUE_REG && offset + 6 <= content.Length)
                 {
-                    values.Add(new KeyValuePair<ushort, object>(id, ReadBigEndian(content, offset + 2)));
+                    values.Add(new KeyValuePair<ushort, object>(id, Codec.ReadUInt32(content, offset + 2)));
                     offset += 6;
                 }
                 else if (function == ProtocolConstants.FUNC_SET_STRING_REG && offset + 4 <= content.Length)
                 {
-                    int length = (content[offset + 2] << 8) | content[offset + 3];
+                    int length = Codec.ReadUInt16(content, offset + 2);
                     if (offset + 4 + length > content.Length)
                         break;
                     values.Add(new KeyValuePair<ushort, object>(id, Encoding.UTF8.GetString(content, offset + 4, length)));
@@ -288,21 +310,6 @@ namespace DeviceCommunicationLibrary
             Console.WriteLine($"CMD=0x{cmd:X2} {text}");
             byte[] frame = new Frame((ushort)(cmd + 0x40), content).ToBytes();
             _port.Write(frame, 0, frame.Length);
-        }
-
-        private static byte[] BigEndian(uint value)
-        {
-            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
-        }
-
-        private static byte[] BigEndian(ushort value)
-        {
-            return new[] { (byte)(value >> 8), (byte)value };
-        }
-
-        private static uint ReadBigEndian(byte[] data, int index)
-        {
-            return (uint)((data[index] << 24) | (data[index + 1] << 16) | (data[index + 2] << 8) | data[index + 3]);
         }
 
         // 定长 ASCII，不足补 NUL
