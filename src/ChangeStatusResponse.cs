@@ -13,9 +13,9 @@ namespace DeviceCommunicationLibrary
 
             if (Content != null && Content.Length >= 4)  // 需要4字节
             {
-                // Res is read in host byte order, not with FromBigEndianUInt32. Short content
-                // leaves Res at 0, but the frame is still accepted.
-                Res = BitConverter.ToUInt32(Content, 0);
+                // Res is big-endian like every field. Short content leaves Res at 0, but the
+                // frame is still accepted.
+                Res = FromBigEndianUInt32(Content, 0);
             }
             else
             {

@@ -123,6 +123,8 @@ namespace DeviceCommunicationLibrary
             }
             catch (Exception ex)
             {
+                // 释放未能打开的串口
+                Disconnect();
                 OnErrorOccurred($"连接失败: {ex.Message}");
                 return false;
             }
@@ -206,7 +208,7 @@ namespace DeviceCommunicationLibrary
                 int frameStart = FindFrameStart(_receiveBuffer);
                 if (frameStart >= 0)
                 {
-                    // 4. 快速查找帧尾（从帧头+4开始）
+                    // 4. 快速查找帧尾（从 CTRL 长度所指处开始）
                     int frameEnd = FindFrameEnd(_receiveBuffer, frameStart);
                     if (frameEnd >= 0)
                     {
@@ -372,8 +374,11 @@ namespace DeviceCommunicationLibrary
 
         private int FindFrameEnd(byte[] buffer, int startIndex)
         {
-            // 帧尾检测：查找 'M' + 'I'
-            for (int i = startIndex + 4; i < buffer.Length - 1; i++)
+            // 帧尾检测：从 CTRL 长度所指的帧尾处查找 'M' + 'I'，内容中的 'M' 'I' 不截断帧
+            if (buffer.Length < startIndex + 4)
+                return -1;
+            int tailIndex = startIndex + 6 + (((buffer[startIndex + 2] << 8) | buffer[startIndex + 3]) & 0x0FFF);
+            for (int i = tailIndex; i < buffer.Length - 1; i++)
             {
                 if (buffer[i] == 'M' && buffer[i + 1] == 'I')
                 {
@@ -466,10 +471,18 @@ namespace DeviceCommunicationLibrary
         /// <summary>
         /// Finishes with the first frame that parses as T and whose CMD matches the expected reply.
         /// It returns null on timeout, on a failed send, or if awaiting throws; it does not throw.
+        /// A register request that wants no reply returns null as soon as it is written.
         /// </summary>
         private async Task<T> SendRequestAsync<T>(BaseFrame request, int timeoutMs) where T : BaseFrame, new()
         {
             Console.WriteLine($"=== SendRequestAsync开始: CMD=0x{request.CMD:X4}, 超时: {timeoutMs}ms ===");
+
+            // 无需应答的寄存器操作只发送，不等待响应
+            if (request is RegisterOperationRequest registerRequest && !registerRequest.NeedReply)
+            {
+                SendFrame(request);
+                return default(T);
+            }
 
             var tcs = new TaskCompletionSource<T>();
             var cts = new CancellationTokenSource();

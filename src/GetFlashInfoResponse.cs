@@ -14,9 +14,8 @@ namespace DeviceCommunicationLibrary
 
             if (Content != null && Content.Length >= 4)
             {
-                // FreeSpace is read in host byte order and stays 0 when there are fewer than 4
-                // content bytes.
-                FreeSpace = BitConverter.ToUInt32(Content, 0);
+                // FreeSpace is big-endian and stays 0 when there are fewer than 4 content bytes.
+                FreeSpace = FromBigEndianUInt32(Content, 0);
             }
 
             return true;

@@ -17,9 +17,8 @@ namespace DeviceCommunicationLibrary
 
             if (Content != null && Content.Length >= 2)
             {
-                // Num is read in host byte order. Each name is a fixed 4-byte ASCII block that
-                // follows Num.
-                Num = BitConverter.ToUInt16(Content, 0);
+                // Num is big-endian. Each name is a fixed 4-byte ASCII block that follows Num.
+                Num = FromBigEndian(Content, 0);
 
                 int offset = 2;
                 // If Num claims more entries than the content holds, the names that don't fit are

@@ -14,9 +14,9 @@ namespace DeviceCommunicationLibrary
 
             if (Content != null && Content.Length >= 4)
             {
-                // Res is read in host byte order, like ChangeStatusResponse, and stays 0 when
-                // fewer than 4 bytes are present.
-                Res = BitConverter.ToUInt32(Content, 0);
+                // Res is big-endian, like ChangeStatusResponse, and stays 0 when fewer than 4
+                // bytes are present.
+                Res = FromBigEndianUInt32(Content, 0);
             }
 
             return true;

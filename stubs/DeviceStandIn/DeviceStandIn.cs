@@ -16,7 +16,7 @@ namespace DeviceCommunicationLibrary
     /// </summary>
     public class DeviceStandIn : IDisposable
     {
-        // 设备身份，不含相邻的 'M' 'I'：库的接收端在第一个 'M' 'I' 处截断帧
+        // 设备身份
         public const string IcId = "DC2101";
         public const ushort MaxAcfSize = 512;
         public const ushort DisplayHeight = 480;
@@ -218,24 +218,24 @@ namespace DeviceCommunicationLibrary
 
                 case ProtocolConstants.CMD_CHANGE_STATUS_REQ:
                     _status = content[0];
-                    Reply(cmd, $"切换状态 0x{_status:X2}", BitConverter.GetBytes(0u));
+                    Reply(cmd, $"切换状态 0x{_status:X2}", Codec.BigEndian(0u));
                     break;
 
                 case ProtocolConstants.CMD_RESTART_REQ:
                     _download = null;
                     _status = ProtocolConstants.STATUS_AHMI;
-                    Reply(cmd, "重启", BitConverter.GetBytes(0u));
+                    Reply(cmd, "重启", Codec.BigEndian(0u));
                     break;
 
                 case ProtocolConstants.CMD_GET_GIF_INFO_REQ:
-                    Reply(cmd, $"GIF {string.Join(",", _gifNames)}", BitConverter.GetBytes((ushort)_gifNames.Length)
+                    Reply(cmd, $"GIF {string.Join(",", _gifNames)}", Codec.BigEndian((ushort)_gifNames.Length)
                         .Concat(_gifNames.SelectMany(name => Ascii(name, 4))).ToArray());
                     break;
 
                 case ProtocolConstants.CMD_GET_FLASH_INFO_REQ:
                     {
                         uint free = FlashCapacity - (uint)_flash.Values.Sum(image => image.Length);
-                        Reply(cmd, $"Flash 剩余 {free}", BitConverter.GetBytes(free));
+                        Reply(cmd, $"Flash 剩余 {free}", Codec.BigEndian(free));
                         break;
                     }
 

@@ -10,7 +10,7 @@ namespace DeviceCommunicationLibrary.Tests
     public sealed class DeviceJobTests : IDisposable
     {
         private const int Timeout = 2000;
-        private readonly DeviceFixture _fixture = new DeviceFixture("LOGO", "BOOT");
+        private readonly DeviceFixture _fixture = new DeviceFixture("LOGO", "MINI");
         private DeviceCommunicator Communicator => _fixture.Communicator;
 
         public void Dispose()
@@ -90,9 +90,10 @@ namespace DeviceCommunicationLibrary.Tests
         [Fact]
         public async Task GifInfo()
         {
+            // "MINI" 含 'M' 'I'，不得截断帧
             var response = await Communicator.GetGifInfoAsync(Timeout);
             Assert.Equal(2, response.Num);
-            Assert.Equal(new[] { "LOGO", "BOOT" }, response.Names);
+            Assert.Equal(new[] { "LOGO", "MINI" }, response.Names);
         }
 
         [Fact]
@@ -123,7 +124,9 @@ namespace DeviceCommunicationLibrary.Tests
             };
             Assert.Equal(1, (await Communicator.SetValueRegistersAsync(registers, true, Timeout)).Status);
 
-            Assert.Null(await Communicator.SetValueRegisterAsync(7, 1, false, 300));
+            // 无需应答时写出即返回 null，不等到超时
+            var noReply = Communicator.SetValueRegisterAsync(7, 1, false, Timeout);
+            Assert.Null(await noReply.WaitAsync(TimeSpan.FromMilliseconds(Timeout / 2)));
         }
 
         [Fact]

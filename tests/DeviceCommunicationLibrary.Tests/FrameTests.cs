@@ -84,7 +84,7 @@ namespace DeviceCommunicationLibrary.Tests
         }
 
         [Fact]
-        public void DownloadStatusParsesBigEndianFields()
+        public void ResponsesParseBigEndianFields()
         {
             var response = new GetDownloadStatusResponse();
             Assert.True(response.Parse(Frame("00 17 00 C5 11 00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F 00 01 02 03")));
@@ -92,6 +92,10 @@ namespace DeviceCommunicationLibrary.Tests
             Assert.Equal(ProtocolConstants.STATUS_DOWNLOADING, response.Status);
             Assert.Equal(Hex("00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F"), response.FileId);
             Assert.Equal(0x00010203u, response.Offset);
+
+            var changeStatus = new ChangeStatusResponse();
+            Assert.True(changeStatus.Parse(Frame("00 06 00 B1 00 00 00 01")));
+            Assert.Equal(1u, changeStatus.Res);
         }
 
         [Fact]
