@@ -6,7 +6,7 @@ namespace DeviceCommunicationLibrary
 
         public ChangeStatusRequest()
         {
-            CMD = 0x71;
+            CMD = ProtocolConstants.CMD_CHANGE_STATUS_REQ;
         }
 
         // 计算Content长度：CMD(2) + status(1) = 3

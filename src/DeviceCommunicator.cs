@@ -310,27 +310,27 @@ namespace DeviceCommunicationLibrary
             // returns null.
             switch (cmd)
             {
-                case 0xC0: // 握手响应
+                case ProtocolConstants.CMD_HANDSHAKE_RESP: // 握手响应
                     return new HandshakeResponse();
-                case 0xB2: // 获取硬件信息响应
+                case ProtocolConstants.CMD_GET_HW_INFO_RESP: // 获取硬件信息响应
                     return new GetHardwareInfoResponse();
-                case 0xC5: // 获取下载状态响应
+                case ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_RESP: // 获取下载状态响应
                     return new GetDownloadStatusResponse();
-                case 0xC1: // 申请升级响应
+                case ProtocolConstants.CMD_REQUEST_DOWNLOAD_RESP: // 申请升级响应
                     return new RequestDownloadResponse();
-                case 0xC2: // 下载数据响应
+                case ProtocolConstants.CMD_DOWNLOAD_DATA_RESP: // 下载数据响应
                     return new DownloadDataResponse();
-                case 0xCF:
+                case ProtocolConstants.CMD_DOWNLOAD_COMPLETE_RESP:
                     return new DownloadCompleteResponse();
-                case 0xB1: // 状态切换响应
+                case ProtocolConstants.CMD_CHANGE_STATUS_RESP: // 状态切换响应
                     return new ChangeStatusResponse();
-                case 0xB0: // 重启设备响应
+                case ProtocolConstants.CMD_RESTART_RESP: // 重启设备响应
                     return new RestartResponse();
-                case 0xA1: // 获取远屏图片响应
+                case ProtocolConstants.CMD_GET_GIF_INFO_RESP: // 获取GIF信息响应
                     return new GetGifInfoResponse();
-                case 0xA2: // 获取当前远屏图片响应
+                case ProtocolConstants.CMD_GET_FLASH_INFO_RESP: // 获取Flash信息响应
                     return new GetFlashInfoResponse();
-                case 0xD0: // setValue/setString 响应
+                case ProtocolConstants.CMD_REGISTER_RESPONSE: // setValue/setString 响应
                     return new BaseRegisterResponse();
                 default:
                     return new GenericFrameResponse(); // 通用响应
@@ -341,16 +341,16 @@ namespace DeviceCommunicationLibrary
         {
             switch (cmd)
             {
-                case 0xC0: return typeof(HandshakeResponse);
-                case 0xB2: return typeof(GetHardwareInfoResponse);
-                case 0xC5: return typeof(GetDownloadStatusResponse);
-                case 0xC1: return typeof(RequestDownloadResponse);
-                case 0xC2: return typeof(DownloadDataResponse);
-                case 0xCF: return typeof(DownloadCompleteResponse);
-                case 0xB1: return typeof(ChangeStatusResponse);
-                case 0xB0: return typeof(RestartResponse);
-                case 0xA1: return typeof(GetGifInfoResponse);
-                case 0xA2: return typeof(GetFlashInfoResponse);
+                case ProtocolConstants.CMD_HANDSHAKE_RESP: return typeof(HandshakeResponse);
+                case ProtocolConstants.CMD_GET_HW_INFO_RESP: return typeof(GetHardwareInfoResponse);
+                case ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_RESP: return typeof(GetDownloadStatusResponse);
+                case ProtocolConstants.CMD_REQUEST_DOWNLOAD_RESP: return typeof(RequestDownloadResponse);
+                case ProtocolConstants.CMD_DOWNLOAD_DATA_RESP: return typeof(DownloadDataResponse);
+                case ProtocolConstants.CMD_DOWNLOAD_COMPLETE_RESP: return typeof(DownloadCompleteResponse);
+                case ProtocolConstants.CMD_CHANGE_STATUS_RESP: return typeof(ChangeStatusResponse);
+                case ProtocolConstants.CMD_RESTART_RESP: return typeof(RestartResponse);
+                case ProtocolConstants.CMD_GET_GIF_INFO_RESP: return typeof(GetGifInfoResponse);
+                case ProtocolConstants.CMD_GET_FLASH_INFO_RESP: return typeof(GetFlashInfoResponse);
                 default: return null;
             }
         }
@@ -651,19 +651,19 @@ namespace DeviceCommunicationLibrary
         {
             switch (requestCmd)
             {
-                case 0x80: return 0xC0; // 握手请求 → 握手响应
-                case 0x72: return 0xB2; // 获取硬件信息请求 → 获取硬件信息响应
-                case 0x85: return 0xC5; // 获取下载状态请求 → 获取下载状态响应
-                case 0x81: return 0xC1; // 申请升级请求 → 申请升级响应  
-                case 0x82: return 0xC2; // 下载数据请求 → 下载数据响应
-                case 0x8F: return 0xCF; // 下载完成请求 → 下载完成响应
-                case 0x83: return 0xC3;
-                case 0x71: return 0xB1; // 状态切换请求 → 状态切换响应
-                case 0x70: return 0xB0; // 重启设备请求 → 重启设备响应
-                case 0x61: return 0xA1; // 获取远屏图片请求 → 获取远屏图片响应
-                case 0x62: return 0xA2; // 获取当前远屏图片请求 → 获取当前远屏图片响应
-                case 0x90: return 0xD0; // setValue和setString的CMD都是0x90，响应CMD都是0xD0
-                case 0x63: return 0xA2; // 退出运行状态请求
+                case ProtocolConstants.CMD_HANDSHAKE_REQ: return ProtocolConstants.CMD_HANDSHAKE_RESP; // 握手请求 → 握手响应
+                case ProtocolConstants.CMD_GET_HW_INFO_REQ: return ProtocolConstants.CMD_GET_HW_INFO_RESP; // 获取硬件信息请求 → 获取硬件信息响应
+                case ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_REQ: return ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_RESP; // 获取下载状态请求 → 获取下载状态响应
+                case ProtocolConstants.CMD_REQUEST_DOWNLOAD_REQ: return ProtocolConstants.CMD_REQUEST_DOWNLOAD_RESP; // 申请升级请求 → 申请升级响应  
+                case ProtocolConstants.CMD_DOWNLOAD_DATA_REQ: return ProtocolConstants.CMD_DOWNLOAD_DATA_RESP; // 下载数据请求 → 下载数据响应
+                case ProtocolConstants.CMD_DOWNLOAD_COMPLETE_REQ: return ProtocolConstants.CMD_DOWNLOAD_COMPLETE_RESP; // 下载完成请求 → 下载完成响应
+                case ProtocolConstants.CMD_UPLOAD_DATA_REQ: return ProtocolConstants.CMD_UPLOAD_DATA_RESP;
+                case ProtocolConstants.CMD_CHANGE_STATUS_REQ: return ProtocolConstants.CMD_CHANGE_STATUS_RESP; // 状态切换请求 → 状态切换响应
+                case ProtocolConstants.CMD_RESTART_REQ: return ProtocolConstants.CMD_RESTART_RESP; // 重启设备请求 → 重启设备响应
+                case ProtocolConstants.CMD_GET_GIF_INFO_REQ: return ProtocolConstants.CMD_GET_GIF_INFO_RESP; // 获取GIF信息请求 → 获取GIF信息响应
+                case ProtocolConstants.CMD_GET_FLASH_INFO_REQ: return ProtocolConstants.CMD_GET_FLASH_INFO_RESP; // 获取Flash信息请求 → 获取Flash信息响应
+                case ProtocolConstants.CMD_REGISTER_OPERATION: return ProtocolConstants.CMD_REGISTER_RESPONSE; // setValue和setString的CMD都是0x90，响应CMD都是0xD0
+                case ProtocolConstants.CMD_EXIT_RUNNING: return ProtocolConstants.CMD_GET_FLASH_INFO_RESP; // 退出运行状态请求
                 default: return (ushort)(requestCmd | 0x40);
             }
         }

@@ -5,7 +5,7 @@ namespace DeviceCommunicationLibrary
     {
         public DownloadCompleteRequest()
         {
-            CMD = 0x8F;
+            CMD = ProtocolConstants.CMD_DOWNLOAD_COMPLETE_REQ;
             Content = new byte[0]; // 无内容
         }
     }

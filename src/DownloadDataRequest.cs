@@ -24,7 +24,7 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         public DownloadDataRequest()
         {
-            CMD = 0x82;
+            CMD = ProtocolConstants.CMD_DOWNLOAD_DATA_REQ;
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ namespace DeviceCommunicationLibrary
         public GetDownloadStatusRequest()
         {
             // The reply is expected as 0xC5, which is 0x85 with 0x40 set.
-            CMD = 0x85;
+            CMD = ProtocolConstants.CMD_GET_DOWNLOAD_STATUS_REQ;
             Content = new byte[0];
         }
     }

@@ -5,7 +5,7 @@ namespace DeviceCommunicationLibrary
     {
         public GetFlashInfoRequest()
         {
-            CMD = 0x62;
+            CMD = ProtocolConstants.CMD_GET_FLASH_INFO_REQ;
             Content = new byte[0]; // 无内容
         }
     }
@@ -18,7 +18,7 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         public ConnectDeviceRequest()
         {
-            CMD = 0x62;
+            CMD = ProtocolConstants.CMD_CONNECT_DEVICE;
             Content = new byte[0]; // 无内容
         }
     }
@@ -31,7 +31,7 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         public ExitRunningRequest()
         {
-            CMD = 0x63;
+            CMD = ProtocolConstants.CMD_EXIT_RUNNING;
             Content = new byte[0]; // 无内容
         }
     }

@@ -6,7 +6,7 @@ namespace DeviceCommunicationLibrary
         public GetGifInfoRequest()
         {
             // The reply is expected as 0xA1, which is 0x61 with 0x40 set.
-            CMD = 0x61;
+            CMD = ProtocolConstants.CMD_GET_GIF_INFO_REQ;
             Content = new byte[0]; // 无内容
         }
     }

@@ -7,7 +7,7 @@ namespace DeviceCommunicationLibrary
     {
         public GetHardwareInfoRequest()
         {
-            CMD = 0x72;
+            CMD = ProtocolConstants.CMD_GET_HW_INFO_REQ;
             Content = new byte[0]; // 无内容
         }
     }

@@ -5,7 +5,7 @@ namespace DeviceCommunicationLibrary
     {
         public HandshakeRequest()
         {
-            CMD = 0x80;
+            CMD = ProtocolConstants.CMD_HANDSHAKE_REQ;
             Content = new byte[0]; // 无内容
         }
     }
@@ -19,7 +19,7 @@ namespace DeviceCommunicationLibrary
         {
             // The constructor sets CMD here, but Parse overwrites it with the value received from
             // the device.
-            CMD = 0xC0;
+            CMD = ProtocolConstants.CMD_HANDSHAKE_RESP;
         }
 
         public override bool Parse(byte[] data)

@@ -29,7 +29,7 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         public RequestDownloadRequest()
         {
-            CMD = 0x81;
+            CMD = ProtocolConstants.CMD_REQUEST_DOWNLOAD_REQ;
             // Sixteen zero bytes by default so the content always carries the 16 bytes counted in
             // CalculateContentLength.
             FileId = new byte[16];

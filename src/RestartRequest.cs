@@ -6,7 +6,7 @@ namespace DeviceCommunicationLibrary
         public RestartRequest()
         {
             // The reply is expected as 0xB0, which is 0x70 with 0x40 set.
-            CMD = 0x70;
+            CMD = ProtocolConstants.CMD_RESTART_REQ;
             Content = new byte[0]; // 无内容
         }
     }
