@@ -64,7 +64,7 @@ namespace DeviceCommunicationLibrary
             return BitConverter.ToUInt32(tempBytes, 0);
         }
 
-        // 添加静态方法从数据中提取CMD
+        // 从数据中提取CMD
         public static ushort ExtractCmdFromBytes(byte[] data)
         {
             // A buffer shorter than 6 bytes, or one without the 'AH' header, yields 0, and callers
@@ -90,7 +90,7 @@ namespace DeviceCommunicationLibrary
 
         protected virtual void BuildCTRL()
         {
-            // CTRL 字节中 15-12 bytes 固定为 0 .不设置高字节
+            // CTRL 字节中 15-12 位固定为 0 .不设置高字节
             ushort contentLength = CalculateContentLength();
 
             // The length fills CTRL directly, so any value above 0x0FFF would spill into the top 4

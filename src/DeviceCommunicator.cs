@@ -182,7 +182,7 @@ namespace DeviceCommunicationLibrary
         {
             lock (_bufferLock)
             {
-                // 1. 简单直接地追加数据
+                // 1. 追加数据
                 byte[] newBuffer = new byte[_receiveBuffer.Length + bytesRead];
                 Array.Copy(_receiveBuffer, 0, newBuffer, 0, _receiveBuffer.Length);
                 Array.Copy(newData, 0, newBuffer, _receiveBuffer.Length, bytesRead);
@@ -198,17 +198,17 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         private void ProcessReceiveBuffer()
         {
-            // 2. 火速尝试提取帧
+            // 2. 尝试提取帧
             bool frameProcessed;
             do
             {
                 frameProcessed = false;
 
-                // 3. 直接查找帧头
+                // 3. 查找帧头
                 int frameStart = FindFrameStart(_receiveBuffer);
                 if (frameStart >= 0)
                 {
-                    // 4. 快速查找帧尾（从 CTRL 长度所指处开始）
+                    // 4. 查找帧尾（从 CTRL 长度所指处开始）
                     int frameEnd = FindFrameEnd(_receiveBuffer, frameStart);
                     if (frameEnd >= 0)
                     {
@@ -217,10 +217,10 @@ namespace DeviceCommunicationLibrary
                         byte[] frameData = new byte[frameLength];
                         Array.Copy(_receiveBuffer, frameStart, frameData, 0, frameLength);
 
-                        // 6. 火速处理
+                        // 6. 处理帧
                         Task.Run(() => ProcessCompleteFrame(frameData));
 
-                        // 7. 简单直接地移除已处理的帧
+                        // 7. 移除已处理的帧
                         byte[] newBuffer = new byte[_receiveBuffer.Length - (frameEnd + 2)];
                         Array.Copy(_receiveBuffer, frameEnd + 2, newBuffer, 0, newBuffer.Length);
                         _receiveBuffer = newBuffer;
@@ -424,7 +424,7 @@ namespace DeviceCommunicationLibrary
         }
         #endregion
 
-        #region 简化的请求-响应方法
+        #region 请求-响应方法
         public async Task<HandshakeResponse> HandshakeAsync(int timeoutMs = 5000)
         {
             var request = new HandshakeRequest();
@@ -440,7 +440,7 @@ namespace DeviceCommunicationLibrary
             return result;
         }
 
-        // 发送非查询帧（添加重试机制）
+        // 发送非查询帧（失败时重试）
         public async Task<bool> SendFrameWithRetryAsync(
             BaseFrame frame,
             int maxRetries = 3,
@@ -487,7 +487,7 @@ namespace DeviceCommunicationLibrary
             var tcs = new TaskCompletionSource<T>();
             var cts = new CancellationTokenSource();
 
-            // 使用助手方法获取期望响应CMD
+            // 获取期望响应CMD
             ushort expectedCmd = GetExpectedResponseCmd(request.CMD);
 
             Console.WriteLine($"期望响应命令: 0x{expectedCmd:X4}");

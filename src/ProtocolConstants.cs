@@ -98,13 +98,13 @@ namespace DeviceCommunicationLibrary
         /// </summary>
         public const ushort CMD_RESTART_RESP = 0xB0;
 
-        // 注册操作相关
+        // 寄存器操作相关
         /// <summary>
-        /// 注册操作请求
+        /// 寄存器操作请求
         /// </summary>
         public const ushort CMD_REGISTER_OPERATION = 0x90;
         /// <summary>
-        /// 注册操作响应
+        /// 寄存器操作响应
         /// </summary>
         public const ushort CMD_REGISTER_RESPONSE = 0xD0;
 

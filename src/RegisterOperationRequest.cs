@@ -1,7 +1,7 @@
 namespace DeviceCommunicationLibrary
 {
     /// <summary>
-    /// 注册操作请求基类（命令ID: 0x90）
+    /// 寄存器操作请求基类（命令ID: 0x90）
     /// </summary>
     public abstract class RegisterOperationRequest : BaseFrame
     {
