@@ -574,7 +574,7 @@ namespace DeviceCommunicationLibrary
             }, TaskScheduler.Default);
 
             // 发送请求
-            if (!this.SendFrame(request))
+            if (!SendFrame(request))
             {
                 Console.WriteLine("发送请求失败");
                 DataReceived -= handler;

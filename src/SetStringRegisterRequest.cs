@@ -46,14 +46,12 @@ namespace DeviceCommunicationLibrary
             contentBytes.Add(BuildControlByte());
             
             // REGISTER_ID (2byte)
-            var idBytes = GetBigEndianBytes(RegisterId);
-            contentBytes.AddRange(idBytes);
+            contentBytes.AddRange(GetBigEndianBytes(RegisterId));
             
             // 字符串长度和数据
             var stringBytes = Encoding.UTF8.GetBytes(StringValue);
             // The length prefix is the encoded byte count, so "你好" sends 6, not 2.
-            var lengthBytes = GetBigEndianBytes((ushort)stringBytes.Length);
-            contentBytes.AddRange(lengthBytes);
+            contentBytes.AddRange(GetBigEndianBytes((ushort)stringBytes.Length));
             contentBytes.AddRange(stringBytes);
 
             // Content is rebuilt on each call, so a StringValue change after construction is

@@ -44,15 +44,13 @@ namespace DeviceCommunicationLibrary
             foreach (var reg in Registers)
             {
                 // REGISTER_ID (2byte)
-                var idBytes = GetBigEndianBytes(reg.RegisterId);
                 // ID is written big-endian ahead of its value; order per register is ID then
                 // value.
-                contentBytes.AddRange(idBytes);
+                contentBytes.AddRange(GetBigEndianBytes(reg.RegisterId));
                 
                 // REGISTER_VALUE (4byte)
-                var valueBytes = GetBigEndianBytes(reg.Value);
                 // Value is always sent as 4 bytes here, never the 8-byte form.
-                contentBytes.AddRange(valueBytes);
+                contentBytes.AddRange(GetBigEndianBytes(reg.Value));
             }
 
             Content = contentBytes.ToArray();
