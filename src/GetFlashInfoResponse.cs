@@ -1,5 +1,3 @@
-using System;
-
 namespace DeviceCommunicationLibrary
 {
     // 获取远屏flash信息响应帧

@@ -1,5 +1,3 @@
-using System;
-
 namespace DeviceCommunicationLibrary
 {
     // 重启设备响应帧
